@@ -403,8 +403,6 @@ internal class UpdateWorker : MonoBehaviour
             Global.Dic["ServerFileSizeDic"] = Global.Dic["LocalFileSizeDic"];
         }
 
-        FnSdkCheckUpdate();
-
         if (string.IsNullOrEmpty(Global.Dic["ServerAppVersion"] as string)
             || Global.appVersion.CompareTo(Global.Dic["ServerAppVersion"]) < 0)
         {
