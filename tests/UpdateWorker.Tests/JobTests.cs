@@ -1,5 +1,6 @@
 using System.Text.RegularExpressions;
 using UnityEngine;
+using UnityEngine.UI;
 using Xunit;
 
 public class JobTests : UpdateWorkerRun
@@ -27,5 +28,54 @@ public class JobTests : UpdateWorkerRun
         Assert.Equal(Read(Server, "1.0.0.1/VersionInfo/FileList.txt"), Read(Sd, "VersionInfo/FileList.txt"));
         Assert.Single(Regex.Matches(output, "开始下载[.]{3}"));
         Assert.Contains("Driver: the game client started", output);
+    }
+
+    [Fact]
+    public void UpdateOverTwoMegabytesShowsTheLogAndWaitsForOk()
+    {
+        Publish("Version=1.0.0.1\nBigVersion=1\nAppVersion=1.0.0.0", "1.0.0.1", ("Data/a.txt", Bytes("new")), ("UpdateLog.txt", Bytes("what is new")));
+        Write(Server, "1.0.0.1/VersionInfo/FileSize.txt", Bytes("Data/a.txt=3000000"));
+        Launch();
+        RunUntil(() => GameObject.Find("btnOk") != null);
+        Assert.Contains("what is new", Output);
+        Assert.DoesNotContain("开始下载...", Output);
+        Type("btnOk");
+        RunUntil();
+        Assert.Equal("new", Read(Sd, "Resources/Data/a.txt"));
+    }
+
+    [Fact]
+    public void FileThatFailsItsCrcThreeTimesBringsTheRetryTip()
+    {
+        Publish("Version=1.0.0.1\nBigVersion=1\nAppVersion=1.0.0.0", "1.0.0.1", ("Data/a.txt", Bytes("new")));
+        Write(Server, "1.0.0.1/VersionInfo/FileList.txt", Bytes("Data/a.txt=DEADBEEF"));
+        Launch();
+        RunUntil(() => GameObject.Find("btnOk") != null);
+        Assert.Equal(3, Regex.Matches(Output, "文件校验失败").Count);
+        Assert.Equal("重试", GameObject.Find("btnOk").transform.Find("Text").GetComponent<Text>().text);
+        Type("btnOk");
+        RunUntil(() => Regex.Matches(Output, "文件校验失败").Count == 6);
+    }
+
+    [Fact]
+    public void HeldKeysHoldTheUpdateCheckAndAWrongCodeKeepsTheKeypad()
+    {
+        Launch();
+        Type("A", "D", "G");
+        RunUntil(() => Output.Contains("[Enter]"));
+        Type("1", "2", "Enter");
+        EngineLoop.Step();
+        Assert.DoesNotContain("退出调试模式", Output);
+        Assert.DoesNotContain("检查版本更新", Output);
+    }
+
+    [Fact]
+    public void DebugFileWithAWrongCodeKeepsVersion()
+    {
+        Publish("Version=1.0.0.0\nBigVersion=1\nPrepareVersion=1.0.0.5\nPrepareBigVersion=1", "1.0.0.0");
+        Write(Sd, "hacker.txt", Bytes("code=1234\ndebug=true"));
+        Launch();
+        RunUntil(() => Output.Contains("最新版本号："));
+        Assert.Contains("最新版本号：1.0.0.0", Output);
     }
 }
