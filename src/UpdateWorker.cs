@@ -407,7 +407,10 @@ internal class UpdateWorker : MonoBehaviour
             || Global.appVersion.CompareTo(Global.Dic["ServerAppVersion"]) < 0)
         {
             LogDebug(string.Format("包内AppVersion({0})<发行AppVersion({1}), 启动FnSdkCheckUpdate", Global.appVersion, Global.Dic["ServerAppVersion"]));
-            FnSdkCheckUpdate();
+            if (Application.platform == RuntimePlatform.Android)
+                FnSdkCheckUpdate();
+            else
+                PcCheckUpdate();
         }
         else
         {
@@ -1585,7 +1588,10 @@ internal class UpdateWorker : MonoBehaviour
     public static string GetStreamingAssetsPath()
     {
         string assetRootPath = @"";
-        assetRootPath = "jar:file://" + Application.dataPath + "!/assets/";
+        if (Application.platform == RuntimePlatform.Android)
+            assetRootPath = "jar:file://" + Application.dataPath + "!/assets/";
+        else
+            assetRootPath = "file://" + AppRootPath;
         return assetRootPath;
     }
     #endregion
@@ -1611,6 +1617,7 @@ internal class UpdateWorker : MonoBehaviour
 
     #region App OC
     static void OCappGotoUpdate(String address) {
+        Application.OpenURL(address);
     }
 
     static void appGotoUpdate(String address)

@@ -1,3 +1,4 @@
+using System.IO;
 using System.Text.RegularExpressions;
 using UnityEngine;
 using UnityEngine.UI;
@@ -77,5 +78,31 @@ public class JobTests : UpdateWorkerRun
         Launch();
         RunUntil(() => Output.Contains("最新版本号："));
         Assert.Contains("最新版本号：1.0.0.0", Output);
+    }
+
+    [Fact]
+    public void OffAndroidOnlyTheDllEntriesAreFetchedAndTheClientStartsFromTheFetchedCopy()
+    {
+        byte[] client = File.ReadAllBytes(Path.Combine(App, "Managed/ClientDLL.bytes"));
+        File.Delete(Path.Combine(App, "Managed/ClientDLL.bytes"));
+        Write(App, "VersionInfo/FileList.txt", Bytes("Data/a.txt=0\nManaged/ClientDLL.bytes=0\nManaged/UpdateWorkerDLL.bytes=" + Crc(Bytes("updater"))));
+        Publish("Version=1.0.0.1\nBigVersion=1\nAppVersion=1.0.0.1", "1.0.0.1",
+            ("Data/a.txt", Bytes("new")), ("Managed/ClientDLL.bytes", client), ("Managed/UpdateWorkerDLL.bytes", Bytes("updater")));
+        Launch(RuntimePlatform.LinuxPlayer);
+        RunUntil();
+        Assert.Equal(client, File.ReadAllBytes(Path.Combine(Sd, "Resources/Managed/ClientDLL.bytes")));
+        Assert.Single(Directory.GetFiles(Path.Combine(Sd, "Resources"), "*", SearchOption.AllDirectories));
+        Assert.Contains("Driver: the game client started", Output);
+    }
+
+    [Fact]
+    public void IPhoneWithAnotherBigVersionShowsTheLogAndOkOpensTheStore()
+    {
+        Publish("Version=1.0.0.1\nBigVersion=2\nAppVersion=1.0.0.1", "1.0.0.1", ("UpdateLog.txt", Bytes("new package")));
+        Launch(RuntimePlatform.IPhonePlayer);
+        RunUntil(() => GameObject.Find("btnOk") != null);
+        Assert.Contains("new package", Output);
+        Type("btnOk");
+        Assert.Contains("Application.OpenURL: https://itunes.apple.com/", Output);
     }
 }
