@@ -34,14 +34,16 @@ public class JobTests : UpdateWorkerRun
     [Fact]
     public void UpdateOverTwoMegabytesShowsTheLogAndWaitsForOk()
     {
-        Publish("Version=1.0.0.1\nBigVersion=1\nAppVersion=1.0.0.0", "1.0.0.1", ("Data/a.txt", Bytes("new")), ("UpdateLog.txt", Bytes("what is new")));
+        Publish("Version=1.0.0.1\nBigVersion=1\nAppVersion=1.0.0.0", "1.0.0.1", ("Data/a.txt", Bytes("new")));
         Write(Server, "1.0.0.1/VersionInfo/FileSize.txt", Bytes("Data/a.txt=3000000"));
+        Write(Server, "1.0.0.1/UpdateLog.txt", Bytes("what is new"));
         Launch();
         RunUntil(() => GameObject.Find("btnOk") != null);
         Assert.Contains("what is new", Output);
         Assert.DoesNotContain("开始下载...", Output);
         Type("btnOk");
         RunUntil();
+        Assert.Matches(@"txtMsg: 正在更新：\d+KB/2929KB  \(0/1\)", Output);
         Assert.Equal("new", Read(Sd, "Resources/Data/a.txt"));
     }
 
