@@ -156,7 +156,7 @@ internal class UpdateWorker : MonoBehaviour
             }
             else
             {
-                yield break;
+                SdClear();
             }
         }
         else
@@ -181,7 +181,8 @@ internal class UpdateWorker : MonoBehaviour
             }
             else
             {
-                yield break;
+                SdClear();
+                Global.currentVersion = Global.appVersion;
             }
         }
         else
@@ -355,7 +356,7 @@ internal class UpdateWorker : MonoBehaviour
         LogDebug("最新版本号：" + Global.Dic["ServerVersion"]);
         LogDebug("最新大包版本号：" + Global.Dic["ServerBigVersion"]);
 
-        if (Global.appVersion.CompareTo(Global.Dic["ServerVersion"]) > 0)
+        if (CompareVersion(Global.appVersion, Global.Dic["ServerVersion"]) > 0)
         {
             Global.Dic["ServerVersion"] = Global.currentVersion;
             Global.Dic["ServerBigVersion"] = Global.Dic["LocalBigVersion"];
@@ -404,7 +405,7 @@ internal class UpdateWorker : MonoBehaviour
         }
 
         if (string.IsNullOrEmpty(Global.Dic["ServerAppVersion"] as string)
-            || Global.appVersion.CompareTo(Global.Dic["ServerAppVersion"]) < 0)
+            || CompareVersion(Global.appVersion, Global.Dic["ServerAppVersion"]) < 0)
         {
             LogDebug(string.Format("包内AppVersion({0})<发行AppVersion({1}), 启动FnSdkCheckUpdate", Global.appVersion, Global.Dic["ServerAppVersion"]));
             if (Application.platform == RuntimePlatform.Android)
@@ -437,6 +438,19 @@ internal class UpdateWorker : MonoBehaviour
             && !string.IsNullOrEmpty(serverVersion);
     }
 
+
+    /// <summary>
+    /// 版本号按各段数字比较（1.0.0.10大于1.0.0.9），不是版本号时按字符串比较
+    /// </summary>
+    static int CompareVersion(string version, object other)
+    {
+        Version v1, v2;
+        if (Version.TryParse(version, out v1) && Version.TryParse(other as string, out v2))
+        {
+            return v1.CompareTo(v2);
+        }
+        return version.CompareTo(other);
+    }
 
     private bool NeedPackageUpdate()
     {

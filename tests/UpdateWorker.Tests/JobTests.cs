@@ -17,16 +17,19 @@ public class JobTests : UpdateWorkerRun
     }
 
     [Theory]
-    [InlineData("1.0.0.1")] // a newer app is out: the SDK's answer starts the update
-    [InlineData("1.0.0.0")] // no newer app: the update starts at once
-    public void UpdateInstallsTheServerVersionOnce(string appVersion)
+    [InlineData("1.0.0.0", "1.0.0.1", "1.0.0.1")] // a newer app is out: the SDK's answer starts the update
+    [InlineData("1.0.0.0", "1.0.0.1", "1.0.0.0")] // no newer app: the update starts at once
+    [InlineData("1.0.0.9", "1.0.0.10", "1.0.0.10")] // versions compare part by part as numbers
+    public void UpdateInstallsTheServerVersionOnce(string packageVersion, string serverVersion, string appVersion)
     {
-        Publish("Version=1.0.0.1\nBigVersion=1\nAppVersion=" + appVersion, "1.0.0.1", ("Data/a.txt", Bytes("new")));
+        Write(App, "VersionInfo/GameDefine.txt", Bytes("Version=" + packageVersion + "\nBigVersion=1\nUpdateUrl=file://" + Server + "/"));
+        Publish("Version=" + serverVersion + "\nBigVersion=1\nAppVersion=" + appVersion, serverVersion, ("Data/a.txt", Bytes("new")));
         Launch();
         string output = RunUntil();
         Assert.Equal("new", Read(Sd, "Resources/Data/a.txt"));
-        Assert.Equal("Version=1.0.0.1", Read(Sd, "VersionInfo/CurrentVersion.txt"));
-        Assert.Equal(Read(Server, "1.0.0.1/VersionInfo/FileList.txt"), Read(Sd, "VersionInfo/FileList.txt"));
+        Assert.Equal("Version=" + serverVersion, Read(Sd, "VersionInfo/CurrentVersion.txt"));
+        Assert.Equal(Read(Server, serverVersion + "/VersionInfo/FileList.txt"), Read(Sd, "VersionInfo/FileList.txt"));
+        Assert.Equal(appVersion != packageVersion, Global.Dic.ContainsKey("fn_pid"));
         Assert.Single(Regex.Matches(output, "开始下载[.]{3}"));
         Assert.Contains("Driver: the game client started", output);
     }

@@ -19,6 +19,21 @@ public class RuleTests : UpdateWorkerRun
         Assert.Equal(new[] { "VersionInfo/AppVersion.txt" }, left);
     }
 
+    [Theory]
+    [InlineData("VersionInfo/AppVersion.txt")]
+    [InlineData("VersionInfo/CurrentVersion.txt")]
+    public void AnEmptyVersionFileInTheSandboxClearsItAndTheCheckGoesOn(string file)
+    {
+        Write(Sd, "VersionInfo/AppVersion.txt", Bytes("Version=1.0.0.0"));
+        Write(Sd, "Resources/Data/a.txt", Bytes("old"));
+        Write(Sd, file, Bytes(""));
+        Publish("Version=1.0.0.0\nBigVersion=1\nAppVersion=1.0.0.0", "1.0.0.0");
+        Launch();
+        RunUntil();
+        Assert.Contains("已经是最新版本", Output);
+        Assert.False(File.Exists(Path.Combine(Sd, "Resources/Data/a.txt")));
+    }
+
     [Fact]
     public void OutsideEntriesAreNotFetchedDroppedFilesAreDeletedAndWholeDownloadsAreInstalled()
     {
