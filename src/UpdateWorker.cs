@@ -592,6 +592,7 @@ internal class UpdateWorker : MonoBehaviour
 
                 //等待下载确认
                 LogUser("确认下载");
+                m_downloadState = DownloadState.WaitChoosen;
                 ShowTipPanel(string.Format(networkTip + "最新版本为{0}，需要下载约{1}{2}\n\n{3}", serverVersion, kbSize.ToString("0.##"), unit, updateLog),
                     () => { m_downloadState = DownloadState.AgreeDownload; m_panelTip.SetActive(false); },
                     () => { m_downloadState = DownloadState.DenyDownload; m_panelTip.SetActive(false); }
@@ -804,6 +805,7 @@ internal class UpdateWorker : MonoBehaviour
             {
                 www.assetBundle.Unload(false);
             }
+            www.Dispose();
         }
         else
         {
@@ -1082,6 +1084,7 @@ internal class UpdateWorker : MonoBehaviour
             Button btn = ok1.GetComponent<Button>();
             if (btn != null)
             {
+                btn.onClick.RemoveAllListeners();
                 if (okCallback != null)
                 {
                     btn.onClick.AddListener(okCallback);
@@ -1097,6 +1100,7 @@ internal class UpdateWorker : MonoBehaviour
             Button btn = cancel1.GetComponent<Button> ();
             if (btn != null)
             {
+                btn.onClick.RemoveAllListeners();
                 if (cancelCallback != null) {
                     btn.onClick.AddListener (cancelCallback);
                 }
