@@ -97,13 +97,13 @@ internal class UpdateWorker : MonoBehaviour
         m_uiResList.Add(wwwRoot);
         yield return wwwRoot;
 
-        UnityEngine.Object obj0 = wwwRoot.assetBundle.LoadAsset("PanelUpdateBg");
-        if (obj0)
+        UnityEngine.Object bgObj = wwwRoot.assetBundle.LoadAsset("PanelUpdateBg");
+        if (bgObj)
         {
-            GameObject go0 = Instantiate(obj0) as GameObject;
-            if (go0)
+            GameObject bgGo = Instantiate(bgObj) as GameObject;
+            if (bgGo)
             {
-                go0.transform.SetParent(m_rootCanvasGo.transform, false);
+                bgGo.transform.SetParent(m_rootCanvasGo.transform, false);
             }
         }
         yield return 0;
@@ -223,11 +223,11 @@ internal class UpdateWorker : MonoBehaviour
         }
         Global.Dic["LocalFileSizeDic"] = ReadSimpleConfig();
 
-        WWW workBg = BeginLoadResource("Atlas/UpdateWorker.assetbundle");
-        m_uiResList.Add(workBg);
-        yield return workBg;
+        WWW wwwAtlas = BeginLoadResource("Atlas/UpdateWorker.assetbundle");
+        m_uiResList.Add(wwwAtlas);
+        yield return wwwAtlas;
 
-        AssetBundle atlasBundle = workBg.assetBundle;
+        AssetBundle atlasBundle = wwwAtlas.assetBundle;
         Texture2D alphaTex = null;
         Shader etcShader = Shader.Find("Sprites/Default");
 
@@ -237,12 +237,12 @@ internal class UpdateWorker : MonoBehaviour
 
         AssetBundle fontBundle = fnt.assetBundle;
 
-        WWW pr = BeginLoadResource("UI/Update/PanelUpdate.assetbundle");
-        m_uiResList.Add(pr);
-        yield return pr;
+        WWW wwwPanel = BeginLoadResource("UI/Update/PanelUpdate.assetbundle");
+        m_uiResList.Add(wwwPanel);
+        yield return wwwPanel;
 
         LogDebug("初始化PanelUpdate: 1");
-        UnityEngine.Object obj = pr.assetBundle.LoadAsset("PanelUpdate");
+        UnityEngine.Object obj = wwwPanel.assetBundle.LoadAsset("PanelUpdate");
         if ( obj )
         {
             GameObject go = Instantiate(obj) as GameObject;
@@ -1078,10 +1078,10 @@ internal class UpdateWorker : MonoBehaviour
                 txtTmp.text = content;
             }
         }
-        Transform ok1 = panel.Find("background/btnOk");
-        if (ok1 != null)
+        Transform okTransform = panel.Find("background/btnOk");
+        if (okTransform != null)
         {
-            Button btn = ok1.GetComponent<Button>();
+            Button btn = okTransform.GetComponent<Button>();
             if (btn != null)
             {
                 btn.onClick.RemoveAllListeners();
@@ -1091,13 +1091,13 @@ internal class UpdateWorker : MonoBehaviour
                 }
                 if (!string.IsNullOrEmpty(ok))
                 {
-                    ok1.Find("Text").GetComponent<Text>().text = ok;
+                    okTransform.Find("Text").GetComponent<Text>().text = ok;
                 }
             }
         }
-        Transform cancel1 = panel.Find ("background/btnCancel");
-        if (cancel1 != null) {
-            Button btn = cancel1.GetComponent<Button> ();
+        Transform cancelTransform = panel.Find ("background/btnCancel");
+        if (cancelTransform != null) {
+            Button btn = cancelTransform.GetComponent<Button> ();
             if (btn != null)
             {
                 btn.onClick.RemoveAllListeners();
@@ -1105,7 +1105,7 @@ internal class UpdateWorker : MonoBehaviour
                     btn.onClick.AddListener (cancelCallback);
                 }
                 if (!string.IsNullOrEmpty (cancel)) {
-                    cancel1.Find("Text").GetComponent<Text> ().text = cancel;
+                    cancelTransform.Find("Text").GetComponent<Text> ().text = cancel;
                 }
                 btn.gameObject.SetActive (showCancel);
             }
@@ -1532,8 +1532,8 @@ internal class UpdateWorker : MonoBehaviour
             Regex reg = new Regex(@"^\d+$"); 
             if (!reg.IsMatch(shortName[1])) continue;
 
-            string shaderName1 = img.materialForRendering.shader.name;
-            if (shaderName1 != "UI/Default" && shaderName1 != "UI/SpriteETC")
+            string shaderName = img.materialForRendering.shader.name;
+            if (shaderName != "UI/Default" && shaderName != "UI/SpriteETC")
             {
                 continue;
             }
