@@ -1442,7 +1442,7 @@ internal class UpdateWorker : MonoBehaviour
     /// <summary>
     /// CRC 计算表
     /// </summary>
-    /// <returns>The C rC32 table.</returns>
+    /// <returns>The CRC32 table.</returns>
     static uint[] MakeCRC32Table()
     {
         uint[] table = new uint[256];
@@ -1468,7 +1468,7 @@ internal class UpdateWorker : MonoBehaviour
     /// <summary>
     /// CRC
     /// </summary>
-    /// <returns>The C rC32.</returns>
+    /// <returns>The CRC32.</returns>
     /// <param name="bytes">Bytes.</param>
     static uint CRC32(byte[] bytes)
     {
@@ -1513,7 +1513,7 @@ internal class UpdateWorker : MonoBehaviour
 
     #endregion
 
-    #region Text Point of View
+    #region Etc Image
 
     static void DealImageEtc(GameObject go, Shader etcShader, Texture2D alphaTex)
     {
@@ -1547,7 +1547,7 @@ internal class UpdateWorker : MonoBehaviour
     #endregion
 
 
-    #region App PathsAnd Write Log
+    #region App Paths
     string m_password = "";
     string m_passwordCRC = "";
 
