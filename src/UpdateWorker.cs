@@ -765,7 +765,7 @@ internal class UpdateWorker : MonoBehaviour
     private IEnumerator DllClientStart()
     {
         LogUser("游戏启动中,请稍后...");
-        DateTime oldTime = System.DateTime.Now;
+        DateTime oldTime = DateTime.Now;
         WWW www = BeginLoadResource("Managed/ClientDLL.bytes");
         yield return www;
         while (!www.isDone && string.IsNullOrEmpty(www.error))
@@ -783,7 +783,7 @@ internal class UpdateWorker : MonoBehaviour
             clientBytes = www.bytes;
         }
 
-        LogDebug("主程序集加载完毕：AB-" + www.assetBundle + ", CRC-" + (CRC32String(clientBytes)) + ", 耗时(ms)-" + (DateTime.Now - oldTime).TotalMilliseconds);
+        LogDebug("主程序集加载完毕：AB-" + www.assetBundle + ", CRC-" + CRC32String(clientBytes) + ", 耗时(ms)-" + (DateTime.Now - oldTime).TotalMilliseconds);
 
         oldTime = DateTime.Now;
         var assembly = System.Reflection.Assembly.Load(clientBytes);
@@ -1165,7 +1165,7 @@ internal class UpdateWorker : MonoBehaviour
                 try
                 {
                     string host = new Uri(url).Host;
-                    System.Net.IPAddress[] address = Dns.GetHostAddresses(host);
+                    IPAddress[] address = Dns.GetHostAddresses(host);
                     string[] ipTable = new string[address.Length];
                     for (int j = 0; j < ipTable.Length; j++)
                     {
@@ -1259,7 +1259,6 @@ internal class UpdateWorker : MonoBehaviour
         if (!string.IsNullOrEmpty(m_www.error) || !m_www.isDone)
         {
             LogError("加载失败", m_www.url, m_www.error);
-            result = null;
         }
         else
         {
