@@ -1120,7 +1120,7 @@ internal class UpdateWorker : MonoBehaviour
         return new WWW(url);
     }
 
-    IEnumerator BeginSafeDownload(string url, Func<Dictionary<string, string>, object> readFunc, string crc = null, Dictionary<string, string> dic2 = null)
+    IEnumerator BeginSafeDownload(string url, Func<Dictionary<string, string>, object> readFunc, string crc = null, Dictionary<string, string> outsideDic = null)
     {
         if (!string.IsNullOrEmpty(crc))
         {
@@ -1137,7 +1137,7 @@ internal class UpdateWorker : MonoBehaviour
             {
                 yield return null;
             }
-            result = readFunc(dic2);
+            result = readFunc(outsideDic);
             if (result != null)
             {
                 if (crc != null && result is byte[])
@@ -1273,7 +1273,7 @@ internal class UpdateWorker : MonoBehaviour
     /// <summary>
     /// Reads the content of the simple config.
     /// </summary>
-    Dictionary<string, string> ReadSimpleConfig(Dictionary<string, string> dic2 = null)
+    Dictionary<string, string> ReadSimpleConfig(Dictionary<string, string> outsideDic = null)
     {
         if (m_www == null)
         {
@@ -1322,16 +1322,16 @@ internal class UpdateWorker : MonoBehaviour
                 continue;//空的项目
             }
 
-            if (dic2 != null && kv.Length >= 3)
+            if (outsideDic != null && kv.Length >= 3)
             {
 
                 if (kv[2] == "outside")
                 {
-                    dic2[kv[0]] = kv[1];
+                    outsideDic[kv[0]] = kv[1];
                 }
                 else
                 {
-                    dic2[kv[0]] = kv[2];
+                    outsideDic[kv[0]] = kv[2];
                 }
             }
 
